@@ -71,10 +71,10 @@ public sealed class CyrifenRuntime : IDisposable
     {
         // Tunnels ride session clients, so they are stopped before the connection is closed; the
         // database goes last because the stores share its connection.
+        Tunnels.Dispose();
         Ssh.Dispose();
         Sftp.Dispose();
         Ftp.Dispose();
-        Tunnels.Dispose();
         Database.Dispose();
     }
 }

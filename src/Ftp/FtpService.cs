@@ -35,8 +35,8 @@ public sealed class FtpService : IDisposable
         };
         // With this flag false, certificate checks follow the library's default validation.
         client.Config.ValidateAnyCertificate = false;
-        // Unticking Passive chooses AutoPassive, which still tries passive modes, not active mode.
-        client.Config.DataConnectionType = request.Passive ? FtpDataConnectionType.PASV : FtpDataConnectionType.AutoPassive;
+        // Unticking Passive chooses active mode (PORT): the server connects back to this machine.
+        client.Config.DataConnectionType = request.Passive ? FtpDataConnectionType.PASV : FtpDataConnectionType.PORT;
 
         try
         {

@@ -50,7 +50,7 @@ public static class PathSafety
                 Code: "path.rooted",
                 Title: "Invalid path",
                 Message: "Remote or requested paths must be relative to the working directory.",
-                RecoverySteps: new[] { "Pick the file from the listing instead of pasting an absolute path." }));
+                Hints: new[] { "Pick the file from the listing instead of pasting an absolute path." }));
         }
 
         // Forward slashes are mapped to the local separator so remote-style paths split into
@@ -69,7 +69,7 @@ public static class PathSafety
                 Code: "path.escape",
                 Title: "Path rejected",
                 Message: "The path would leave the intended directory.",
-                RecoverySteps: new[] { "This can happen with '..' in remote names. The transfer was blocked." }));
+                Hints: new[] { "This can happen with '..' in remote names. The transfer was blocked." }));
         }
 
         return combined;

@@ -54,7 +54,7 @@ public sealed class TransferEngine
             job.State = TransferState.Running;
             Changed?.Invoke(job);
 
-            var progress = new Progress<TransferProgress>(p =>
+            var progress = new SyncProgress<TransferProgress>(p =>
             {
                 job.BytesDone = (long)p.Done;
                 job.BytesTotal = p.Total;
