@@ -20,7 +20,7 @@ public static class SecretRedactor
 
     /// <summary>The name and separator are kept; only the value is replaced.</summary>
     private static readonly Regex Assignment = new(
-        @"(?i)([\w-]*(?:password|passwd|passphrase|secret|token|api[_-]?key)[\w-]*[""']?\s*[:=]\s*)(""[^""]*""|'[^']*'|\S+)",
+        @"(?i)([\w-]*(?:password|passwd|passphrase|secret|token|api[_-]?key)[\w-]*[""']?\s*[:=][ \t]*)(""[^""]*""|'[^']*'|\S+)",
         RegexOptions.Compiled);
 
     private static readonly Regex Bearer = new(@"(?i)(\bbearer\s+)[\w\-.~+/]+=*", RegexOptions.Compiled);
