@@ -15,6 +15,9 @@ public sealed class SnippetStore
         new() { Id = "builtin-recent-logs", Name = "Recent logs", Command = "journalctl -n 100 --no-pager", Description = "The last 100 journal lines.", Tags = "logs" },
     };
 
+    private const string Insert =
+        "INSERT INTO snippets(id,name,command,description,tags,shell,created_at) VALUES($id,$name,$cmd,$desc,$tags,$shell,$c) ";
+
     private readonly SqliteConnection _db;
 
     public SnippetStore(SqliteConnection db) => _db = db;
@@ -22,7 +25,7 @@ public sealed class SnippetStore
     /// <summary>Adds each built-in snippet whose id is missing; existing rows, edited or not, are kept.</summary>
     public void SeedDefaults()
     {
-        foreach (var s in Defaults) Write(s, "INSERT INTO snippets(id,name,command,description,tags,shell,created_at) VALUES($id,$name,$cmd,$desc,$tags,$shell,$c) ON CONFLICT(id) DO NOTHING");
+        foreach (var s in Defaults) Write(s, Insert + "ON CONFLICT(id) DO NOTHING");
     }
 
     public IReadOnlyList<SnippetRecord> List()
@@ -51,8 +54,7 @@ public sealed class SnippetStore
     public void Upsert(SnippetRecord s)
     {
         if (string.IsNullOrEmpty(s.Id)) s.Id = Guid.NewGuid().ToString("N");
-        Write(s, "INSERT INTO snippets(id,name,command,description,tags,shell,created_at) VALUES($id,$name,$cmd,$desc,$tags,$shell,$c) " +
-                 "ON CONFLICT(id) DO UPDATE SET name=$name,command=$cmd,description=$desc,tags=$tags,shell=$shell");
+        Write(s, Insert + "ON CONFLICT(id) DO UPDATE SET name=$name,command=$cmd,description=$desc,tags=$tags,shell=$shell");
     }
 
     public void Delete(string id)
