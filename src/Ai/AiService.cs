@@ -63,8 +63,9 @@ public sealed class AiService {
         using var reader = new StreamReader(stream);
         // Stops between lines once cancellation is requested; a read already waiting still ends
         // through the token. Either way the closing Done chunk below is still yielded.
-        while (!reader.EndOfStream && !cancellationToken.IsCancellationRequested) {
+        while (!cancellationToken.IsCancellationRequested) {
             var line = await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false);
+            if (line is null) break;
             if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("data:", StringComparison.Ordinal)) continue;
             // "data:" is 5 characters; the rest is trimmed because the space after the colon is
             // optional.

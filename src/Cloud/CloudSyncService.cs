@@ -98,7 +98,9 @@ public sealed class CloudSyncService
             Account.LastSync = DateTimeOffset.UtcNow;
             return new CloudPushResult(true, "Encrypted snapshot uploaded.");
         }
-        catch (HttpRequestException)
+        // A timeout of the HttpClient surfaces as TaskCanceledException; the caller's own
+        // cancellation still throws.
+        catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             return new CloudPushResult(false, "Could not reach Cyrifen Cloud. Working locally.");
         }

@@ -44,8 +44,14 @@ public sealed class FtpService : IDisposable
         }
         catch (FluentFTP.Exceptions.FtpCommandException e)
         {
+            client.Dispose();
             throw new CyrifenException(new ClientError("ftp.auth", "FTP login failed", e.Message,
                 new[] { "Confirm username and password.", "Some servers require FTPS (explicit TLS)." }));
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
         }
 
         // The client is registered only after a successful connect, so a failed open leaves no
@@ -80,7 +86,7 @@ public sealed class FtpService : IDisposable
         => Client(id).UploadFile(local, remote, FtpRemoteExists.Overwrite, true, FtpVerify.None, progress, ct);
 
     public Task DownloadAsync(string id, string remote, string local, IProgress<FtpProgress>? progress, CancellationToken ct)
-        => Client(id).DownloadFile(local, remote, FtpLocalExists.Resume, FtpVerify.None, progress, ct);
+        => Client(id).DownloadFile(local, remote, FtpLocalExists.Overwrite, FtpVerify.None, progress, ct);
 
     public Task RenameAsync(string id, string from, string to, CancellationToken ct)
         => Client(id).Rename(from, to, ct);

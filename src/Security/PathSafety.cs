@@ -60,10 +60,10 @@ public static class PathSafety
         // The trailing separator stops a sibling folder passing the prefix test. For example, root
         // "C:\work" must not accept "C:\workshop\x".
         var rootWithSeparator = rootFull.EndsWith(Path.DirectorySeparatorChar) ? rootFull : rootFull + Path.DirectorySeparatorChar;
-        // The comparison ignores case, so the containment rule is the same on case-sensitive file
-        // systems too.
-        if (!combined.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase)
-            && !string.Equals(combined, rootFull, StringComparison.OrdinalIgnoreCase))
+        // The comparison is case-sensitive, so on a case-sensitive file system a sibling folder
+        // whose name differs from root only in letter case does not pass.
+        if (!combined.StartsWith(rootWithSeparator, StringComparison.Ordinal)
+            && !string.Equals(combined, rootFull, StringComparison.Ordinal))
         {
             throw new CyrifenException(new ClientError(
                 Code: "path.escape",

@@ -35,16 +35,25 @@ public sealed class AppDatabase : IDisposable
         };
         var connection = new SqliteConnection(csb.ToString());
         connection.Open();
-        using (var pragma = connection.CreateCommand())
+        try
         {
-            // busy_timeout=5000 makes a locked write wait up to 5 seconds before failing.
-            // foreign_keys is a per-connection setting, so it has to be set on this connection.
-            pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=5000;";
-            pragma.ExecuteNonQuery();
+            using (var pragma = connection.CreateCommand())
+            {
+                // busy_timeout=5000 makes a locked write wait up to 5 seconds before failing.
+                // foreign_keys is a per-connection setting, so it has to be set on this connection.
+                pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=5000;";
+                pragma.ExecuteNonQuery();
+            }
+            // Migrations must run before the connection is handed out, because stores built from it
+            // expect the tables to exist.
+            Migrations.Apply(connection);
         }
-        // Migrations must run before the connection is handed out, because stores built from it
-        // expect the tables to exist.
-        Migrations.Apply(connection);
+        catch
+        {
+            // A failed open releases the file and its lock.
+            connection.Dispose();
+            throw;
+        }
         return new AppDatabase(path, connection);
     }
 

@@ -35,7 +35,8 @@ public sealed class TransferEngine
 
     public void Cancel(string id)
     {
-        if (_jobs.TryGetValue(id, out var job))
+        // A job that already ended keeps its outcome.
+        if (_jobs.TryGetValue(id, out var job) && job.State is TransferState.Queued or TransferState.Running)
         {
             job.Cts.Cancel();
             job.State = TransferState.Canceled;

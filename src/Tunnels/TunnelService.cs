@@ -48,6 +48,8 @@ public sealed class TunnelService : IDisposable
         if (session.Client is null || !session.Client.IsConnected)
             throw new CyrifenException(new ClientError("tunnel.dead", "SSH disconnected", "Reconnect the host, then start the tunnel.", []));
 
+        // A reused spec Id restarts the tunnel: the earlier port is stopped and released first.
+        Stop(spec.Id);
         // Dynamic forwarding ignores DestHost and DestPort; the SOCKS client chooses each
         // destination.
         ForwardedPort port = spec.Kind switch
@@ -64,8 +66,10 @@ public sealed class TunnelService : IDisposable
         }
         catch (Exception ex)
         {
-            // A failed bind disposes the port so it doesn't stay attached in a half-started state;
-            // errors from disposal are swallowed so the bind error is the one reported.
+            // A failed bind detaches and disposes the port so it doesn't stay attached in a
+            // half-started state; errors from disposal are swallowed so the bind error is the one
+            // reported.
+            try { session.Client.RemoveForwardedPort(port); } catch { }
             try { port.Dispose(); } catch { }
             throw new CyrifenException(new ClientError(
                 "tunnel.bind",
@@ -76,8 +80,7 @@ public sealed class TunnelService : IDisposable
                     "Remote forwarding requires server permission (GatewayPorts / AllowTcpForwarding).",
                 ]));
         }
-        // A tunnel is registered only after Start succeeds, and a reused spec Id replaces the
-        // earlier entry without stopping it.
+        // A tunnel is registered only after Start succeeds.
         _tunnels[spec.Id] = (spec, port);
         return Snapshot(spec, port, null);
     }
@@ -87,6 +90,8 @@ public sealed class TunnelService : IDisposable
         // An unknown or already stopped id is ignored, so calling this twice is harmless.
         if (!_tunnels.TryRemove(id, out var t)) return;
         try { t.Port.Stop(); } catch { }
+        // Detached from the session's client so stopped ports do not pile up on the connection.
+        try { _ssh.Get(t.Spec.SessionId)?.Client?.RemoveForwardedPort(t.Port); } catch { }
         try { t.Port.Dispose(); } catch { }
     }
 

@@ -118,5 +118,18 @@ public sealed class AiAndCloudTests
         var refused = await cloud.PushAsync(doc);
         Assert.False(refused.Ok);
         Assert.StartsWith("Cloud returned 401", refused.Message);
+
+        var silent = new CloudSyncService(rt.Vault, keys, new HttpClient(new SilentServer()) { Timeout = TimeSpan.FromMilliseconds(200) }) { Account = cloud.Account };
+        Assert.StartsWith("Could not reach", (await silent.PushAsync(doc)).Message);
+    }
+
+    /// <summary>A sync server that never answers.</summary>
+    private sealed class SilentServer : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return new HttpResponseMessage();
+        }
     }
 }

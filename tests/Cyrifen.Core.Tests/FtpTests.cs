@@ -23,6 +23,7 @@ public sealed class FtpTests(FtpFixture ftp) : IClassFixture<FtpFixture>
         var entry = Assert.Single(await rt.Ftp.ListAsync(id, dir));
         Assert.Equal(("a.txt", 14L, false), (entry.Name, entry.Length, entry.IsDirectory));
         var back = Path.Combine(Env.TempDir(), "b.txt");
+        File.WriteAllText(back, "stale");
         await rt.Ftp.DownloadAsync(id, dir + "/a.txt", back, null, default);
         Assert.Equal("hello over ftp", File.ReadAllText(back));
         await Env.Until(() => ftp.Log.Any(l => l.Contains(passive ? "<- PASV" : "<- PORT")));

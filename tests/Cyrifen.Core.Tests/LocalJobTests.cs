@@ -105,6 +105,7 @@ public sealed class LocalJobTests
         var root = Env.TempDir();
         Assert.Equal(Path.Combine(root, "a", "b.txt"), PathSafety.CombineSafe(root, "a/b.txt"));
         Assert.Equal("path.escape", Assert.Throws<CyrifenException>(() => PathSafety.CombineSafe(root, "a/../../x")).Error.Code);
+        Assert.Equal("path.escape", Assert.Throws<CyrifenException>(() => PathSafety.CombineSafe(root, "../" + Path.GetFileName(root).ToUpperInvariant() + "/x")).Error.Code);
         Assert.Equal("path.rooted", Assert.Throws<CyrifenException>(() => PathSafety.CombineSafe(root, "/etc/passwd")).Error.Code);
         Assert.All(new[] { "", "..", "a..b", "a\nb" }, n => Assert.True(PathSafety.IsHostileName(n)));
         Assert.False(PathSafety.IsHostileName("report.v2.txt"));

@@ -182,6 +182,7 @@ public sealed class SshTests(SshdFixture sshd) : IClassFixture<SshdFixture>
             Assert.Equal("cba", Encoding.ASCII.GetString(reply));
         }
 
+        Assert.True(rt.Tunnels.Start(spec).Running);
         Assert.Single(rt.Tunnels.List());
         rt.Tunnels.Stop(spec.Id);
         Assert.Empty(rt.Tunnels.List());
