@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using FluentFTP;
 using Cyrifen.Core.Errors;
 using Cyrifen.Core.Sftp;

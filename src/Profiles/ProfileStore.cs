@@ -1,4 +1,5 @@
 using Microsoft.Data.Sqlite;
+using Cyrifen.Core.Security;
 
 namespace Cyrifen.Core.Profiles;
 
@@ -114,15 +115,15 @@ public sealed class ProfileStore
     /// <summary>
     /// Lists every trusted host key. A NULL key_base64 comes back as a null KeyBase64.
     /// </summary>
-    public IReadOnlyList<Core.Security.HostKeyRecord> ListHostKeys()
+    public IReadOnlyList<HostKeyRecord> ListHostKeys()
     {
         using var cmd = _db.CreateCommand();
         cmd.CommandText = "SELECT host,port,key_type,sha256,key_base64,trusted_at FROM host_keys";
         using var reader = cmd.ExecuteReader();
-        var list = new List<Core.Security.HostKeyRecord>();
+        var list = new List<HostKeyRecord>();
         while (reader.Read())
         {
-            list.Add(new Core.Security.HostKeyRecord
+            list.Add(new HostKeyRecord
             {
                 Host = reader.GetString(0),
                 Port = reader.GetInt32(1),
@@ -140,7 +141,7 @@ public sealed class ProfileStore
     /// Lookup matches host and port exactly, so the same host on another port counts as a separate
     /// record.
     /// </summary>
-    public Core.Security.HostKeyRecord? GetHostKey(string host, int port)
+    public HostKeyRecord? GetHostKey(string host, int port)
     {
         using var cmd = _db.CreateCommand();
         cmd.CommandText = "SELECT host,port,key_type,sha256,key_base64,trusted_at FROM host_keys WHERE host=$h AND port=$p";
@@ -152,7 +153,7 @@ public sealed class ProfileStore
             return null;
         }
 
-        return new Core.Security.HostKeyRecord
+        return new HostKeyRecord
         {
             Host = reader.GetString(0),
             Port = reader.GetInt32(1),
@@ -167,7 +168,7 @@ public sealed class ProfileStore
     /// Keeps one trusted key per host and port. Trusting again overwrites the type, fingerprint,
     /// key and trust time.
     /// </summary>
-    public void TrustHostKey(Core.Security.PresentedHostKey presented)
+    public void TrustHostKey(PresentedHostKey presented)
     {
         using var cmd = _db.CreateCommand();
         cmd.CommandText =
@@ -179,7 +180,7 @@ public sealed class ProfileStore
         cmd.Parameters.AddWithValue("$t", presented.KeyType);
         // The fingerprint is normalized before storing, so later comparisons should normalize the
         // presented value the same way.
-        cmd.Parameters.AddWithValue("$s", Core.Security.HostKeyPolicy.NormalizeFingerprint(presented.Sha256Fingerprint));
+        cmd.Parameters.AddWithValue("$s", HostKeyPolicy.NormalizeFingerprint(presented.Sha256Fingerprint));
         cmd.Parameters.AddWithValue("$k", presented.HostKey is null ? DBNull.Value : Convert.ToBase64String(presented.HostKey));
         cmd.Parameters.AddWithValue("$ts", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         cmd.ExecuteNonQuery();
@@ -188,7 +189,7 @@ public sealed class ProfileStore
     /// <summary>
     /// Replacing a key is the same upsert as trusting one. The previous key is not kept.
     /// </summary>
-    public void ReplaceHostKey(Core.Security.PresentedHostKey presented) => TrustHostKey(presented);
+    public void ReplaceHostKey(PresentedHostKey presented) => TrustHostKey(presented);
 
     /// <summary>
     /// Maps rows to profiles. An enum text that does not parse becomes that enum's default value

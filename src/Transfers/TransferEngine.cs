@@ -1,9 +1,4 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using Cyrifen.Core.Sftp;
 
 namespace Cyrifen.Core.Transfers;

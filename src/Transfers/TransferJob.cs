@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using Cyrifen.Core.Sftp;
 
 namespace Cyrifen.Core.Transfers;
