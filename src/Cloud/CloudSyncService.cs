@@ -81,7 +81,7 @@ public sealed class CloudSyncService
         // that key exists.
         var blob = AesGcmSeal.Encrypt(key, plaintext, Encoding.UTF8.GetBytes("cyrifen-cloud-v1"));
 
-        using var req = new HttpRequestMessage(HttpMethod.Put, "https://terminal.example/api/v1".TrimEnd('/') + "/sync")
+        using var req = new HttpRequestMessage(HttpMethod.Put, "https://terminal.example/api/v1/sync")
         {
             Content = new ByteArrayContent(blob)
         };

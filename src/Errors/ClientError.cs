@@ -32,7 +32,7 @@ public sealed record ClientError(
         // text regardless of case. The generic arm shows the raw exception message to the user.
         return ex switch
         {
-            CyrifenException te => te.Error,
+            CyrifenException cyrifen => cyrifen.Error,
             SocketException { SocketErrorCode: SocketError.ConnectionRefused } =>
                 new ClientError(
                     "conn.refused", "Connection refused",

@@ -201,9 +201,6 @@ public sealed class ProfileStore
         var list = new List<HostProfile>();
         while (reader.Read())
         {
-            HostProtocol proto;
-            AuthMethod auth;
-            ReconnectMode re;
             list.Add(new HostProfile
             {
                 Id = reader["id"].ToString()!,
@@ -211,8 +208,8 @@ public sealed class ProfileStore
                 Hostname = reader["hostname"].ToString() ?? "",
                 Port = Convert.ToInt32(reader["port"]),
                 Username = reader["username"].ToString() ?? "",
-                Protocol = Enum.TryParse<HostProtocol>(reader["protocol"].ToString(), ignoreCase: true, out proto) ? proto : default,
-                Auth = Enum.TryParse<AuthMethod>(reader["auth_method"].ToString(), ignoreCase: true, out auth) ? auth : default,
+                Protocol = Enum.TryParse<HostProtocol>(reader["protocol"].ToString(), ignoreCase: true, out var proto) ? proto : default,
+                Auth = Enum.TryParse<AuthMethod>(reader["auth_method"].ToString(), ignoreCase: true, out var auth) ? auth : default,
                 PasswordSecretId = reader["password_secret_id"] as string,
                 KeySecretId = reader["key_secret_id"] as string,
                 PassphraseSecretId = reader["passphrase_secret_id"] as string,
@@ -225,7 +222,7 @@ public sealed class ProfileStore
                 StartupCommand = reader["startup_command"] as string,
                 KeepAliveSeconds = Convert.ToInt32(reader["keepalive_seconds"]),
                 TimeoutSeconds = Convert.ToInt32(reader["timeout_seconds"]),
-                Reconnect = Enum.TryParse<ReconnectMode>(reader["reconnect"].ToString(), ignoreCase: true, out re) ? re : default,
+                Reconnect = Enum.TryParse<ReconnectMode>(reader["reconnect"].ToString(), ignoreCase: true, out var re) ? re : default,
                 TerminalProfile = reader["terminal_profile"] as string,
                 CreatedAt = Convert.ToInt64(reader["created_at"]),
                 UpdatedAt = Convert.ToInt64(reader["updated_at"])
